@@ -62,7 +62,7 @@ namespace DroppedAndLost
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             ServerConfig.Unbind();
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DroppedAndLost.Core;
 using UnityEngine;
 
@@ -116,6 +117,155 @@ namespace DroppedAndLost
             return null;
         }
 
+    }
+
+    // A player in the world: a peer, or the host's own player on a listen
+    // server.
+    internal sealed class Participant
+    {
+        public bool IsLocal;
+        public long Uid;
+        public ZDOID Character;
+    }
+
+    // Gives each player their own spawn point and sends a new character
+    // there when the game put it at the stones (no bed).
+    internal static class SpawnService
+    {
+        // A character this near the stones was placed there by the game.
+        private const float StonesRadius = 50f;
+
+        private sealed class State
+        {
+            public ZDOID Char = ZDOID.None;
+            public bool WasDead;
+        }
+        private static readonly Dictionary<long, State> States = new Dictionary<long, State>();
+
+        internal static List<Participant> All()
+        {
+            var all = new List<Participant>();
+            foreach (ZNetPeer p in ZNet.instance.GetPeers())
+            {
+                if (p.m_server || !p.IsReady()) continue;
+                all.Add(new Participant { Uid = p.m_uid, Character = p.m_characterID });
+            }
+            if (!ZNet.instance.IsDedicated() && Player.m_localPlayer != null)
+                all.Add(new Participant
+                {
+                    IsLocal = true,
+                    Uid = ZNet.GetUID(),
+                    Character = Player.m_localPlayer.GetZDOID()
+                });
+            return all;
+        }
+
+        internal static void Tick()
+        {
+            if (!ServerConfig.Current.SpawnEnabled) return;
+            Vector3? stones = GameTerrain.StonesPosition();
+            if (stones == null || !WorldState.Ensure()) return;
+            var live = new HashSet<long>();
+            foreach (Participant p in All())
+            {
+                live.Add(p.Uid);
+                if (!States.TryGetValue(p.Uid, out State st))
+                    States[p.Uid] = st = new State();
+                if (p.Character.IsNone()) continue;
+                ZDO ch = ZDOMan.instance.GetZDO(p.Character);
+                if (ch == null) continue;
+                if (st.Char != p.Character)
+                {
+                    bool afterDeath = st.WasDead;
+                    st.Char = p.Character;
+                    st.WasDead = false;
+                    OnNewCharacter(p, ch, stones.Value, afterDeath);
+                }
+                if (ch.GetBool(ZDOVars.s_dead, false)) st.WasDead = true;
+            }
+            var gone = new List<long>();
+            foreach (long uid in States.Keys)
+                if (!live.Contains(uid)) gone.Add(uid);
+            foreach (long uid in gone) States.Remove(uid);
+        }
+
+        private static void OnNewCharacter(Participant p, ZDO ch, Vector3 stones, bool afterDeath)
+        {
+            Vector3 at = ch.GetPosition();
+            float dx = at.x - stones.x, dz = at.z - stones.z;
+            bool atStones = dx * dx + dz * dz <= StonesRadius * StonesRadius;
+            // A returning player, already out in the world.
+            if (!atStones && !afterDeath) return;
+
+            string key, name;
+            if (p.IsLocal)
+            {
+                key = PrivilegeManager.GetNetworkUserId();
+                name = "the host";
+            }
+            else
+            {
+                ZNetPeer peer = ZNet.instance.GetPeer(p.Uid);
+                key = peer.m_socket.GetHostName();
+                name = peer.m_playerName;
+            }
+            key = AccountId.Normalize(key);
+            name += " (" + key + ")";
+            DalSettings s = ServerConfig.Current;
+            SpawnRecord rec = WorldState.Record(key);
+
+            if (afterDeath)
+            {
+                if (!atStones)
+                {
+                    // Respawned at a bed: the bedless deaths start over.
+                    rec.DeathsNoBed = 0;
+                    WorldState.SaveRecord(rec);
+                    return;
+                }
+                rec.DeathsNoBed++;
+                if (s.RespawnRerollAfterDeaths > 0 && rec.DeathsNoBed >= s.RespawnRerollAfterDeaths)
+                {
+                    rec.DeathsNoBed = 0;
+                    rec.Spawned = false;
+                    rec.HasPoint = false;
+                    Log.Info("Rolling a new spawn point for " + name + " after " + s.RespawnRerollAfterDeaths + " bedless death(s).");
+                }
+            }
+
+            var terrain = new GameTerrain();
+            if (!rec.HasPoint && !rec.VanillaFallback)
+            {
+                var rng = new DalRandom(DalRandom.Seed((ulong)ZNet.World.m_uid, DalRandom.HashString(key), (ulong)rec.Rolls));
+                rec.Rolls++;
+                if (CandidateSelector.TryPick(s, terrain, stones.x, stones.z,
+                    WorldState.Records.Where(o => o != rec), rng, out float x, out float z))
+                {
+                    rec.X = x;
+                    rec.Z = z;
+                    rec.HasPoint = true;
+                    Log.Info("Spawn point for " + name + " at (" + (int)x + ", " + (int)z + ").");
+                }
+                else
+                {
+                    rec.VanillaFallback = true;
+                    Log.Warn("No spawn point found for " + name + "; they keep the vanilla spawn.");
+                }
+            }
+
+            if (rec.HasPoint && (s.RespawnMode == RespawnMode.SpawnPoint || !rec.Spawned))
+            {
+                var to = new Vector3(rec.X, terrain.GroundHeight(rec.X, rec.Z), rec.Z);
+                if (p.IsLocal)
+                    Player.m_localPlayer.TeleportTo(to, Quaternion.identity, true);
+                else
+                    ZRoutedRpc.instance.InvokeRoutedRPC(ch.GetOwner(), p.Character, "RPC_TeleportTo",
+                        to, Quaternion.identity, true);
+                rec.Spawned = true;
+                Log.Info("Sent " + name + " to their spawn point at (" + (int)rec.X + ", " + (int)rec.Z + ").");
+            }
+            WorldState.SaveRecord(rec);
+        }
     }
 
     // After a player died and a new character appeared, tells them (after a

@@ -262,4 +262,19 @@ namespace DroppedAndLost
             }
         }
     }
+
+    /// <summary>A claimed portal that a client deletes directly is put back.</summary>
+    [HarmonyPatch(typeof(ZDOMan), "RPC_DestroyZDO")]
+    internal static class DestroyZdoPatch
+    {
+        static void Prefix(long sender, ZPackage pkg)
+        {
+            PortalRules.BeforeDestroy(sender, pkg);
+        }
+
+        static void Postfix()
+        {
+            PortalRules.AfterDestroy();
+        }
+    }
 }

@@ -2,6 +2,22 @@ using System.Collections.Generic;
 
 namespace DroppedAndLost.Core
 {
+    /// <summary>One player as the boss gate sees it.</summary>
+    public sealed class PlayerSample
+    {
+        public long Id;
+        public float X, Y, Z;
+        public bool Alive, Connected;
+    }
+
+    /// <summary>Whether a boss may be summoned, and why not.</summary>
+    public sealed class BossDecision
+    {
+        public bool Allowed;
+        public int Present, Needed;
+        public string Message;      // null when allowed
+    }
+
     /// <summary>
     /// Pure decision: may a boss be summoned, given who is standing near the altar.
     /// </summary>

@@ -3,6 +3,14 @@ using System.Collections.Generic;
 
 namespace DroppedAndLost.Core
 {
+    /// <summary>One tick on the compass ribbon, relative to the heading.</summary>
+    public sealed class CompassTick
+    {
+        public float Offset;
+        public string Label;        // "" for minor ticks
+        public bool Major;
+    }
+
     /// <summary>Bearing maths for the client-side ribbon. 0 = north (+Z), 90 = east.</summary>
     public static class CompassMath
     {

@@ -2,6 +2,13 @@ using System.Collections.Generic;
 
 namespace DroppedAndLost.Core
 {
+    /// <summary>Where a respawn with no bed goes.</summary>
+    public enum RespawnMode
+    {
+        SpawnPoint,     // back to the player's own spawn point
+        Vanilla         // left at the stones
+    }
+
     /// <summary>Plain settings model with defaults.</summary>
     public sealed class DalSettings
     {

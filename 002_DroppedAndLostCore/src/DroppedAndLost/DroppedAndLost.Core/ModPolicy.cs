@@ -4,6 +4,12 @@ using System.Text;
 
 namespace DroppedAndLost.Core
 {
+    /// <summary>One mod as a client reports it.</summary>
+    public sealed class ReportedMod
+    {
+        public string Guid, Version, Hash;
+    }
+
     /// <summary>The verdict for one joining client.</summary>
     public sealed class ModVerdict
     {

@@ -16,6 +16,15 @@ namespace DroppedAndLost.Core
         public string Tag;            // e.g. "Ember-Ridge-47"
     }
 
+    /// <summary>The answer to a portal placement.</summary>
+    public sealed class PlacementResult
+    {
+        public bool Allowed;
+        public string Tag;
+        public bool Paired;           // the portal completes a pair
+        public string Message;        // why it was refused
+    }
+
     /// <summary>
     /// Per-player portal accounting. A new portal joins its owner's free tag (exactly one
     /// owned portal carries it) or mints a fresh one. A tag whose last portal is removed
