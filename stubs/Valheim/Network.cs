@@ -438,7 +438,10 @@ public class ZNet
 
     public void Disconnect(ZNetPeer peer)
     {
-        if (m_peers.Remove(peer)) Console.WriteLine(peer.m_playerName + " disconnected");
+        if (!m_peers.Remove(peer)) return;
+        Console.WriteLine(peer.m_playerName + " disconnected");
+        ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
+        if (character != null) ZDOMan.instance.DestroyZDO(character);
     }
 
     // The server's frame: each second, ownership near each player is handed out.

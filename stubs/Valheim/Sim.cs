@@ -30,7 +30,7 @@ public static class Sim
     public static readonly List<Altar> Altars = new List<Altar>();
     public static int MapWrites;
     public static Client Host { get; private set; }
-    public static IEnumerable<Client> Players { get { return Clients.Values; } }
+    public static IEnumerable<Client> Players { get { return new List<Client>(Clients.Values).FindAll(c => Find(c.Name) != null); } }
 
     // Starts (or restarts) the server on a world; a world that ran before keeps its
     // objects. hostName null: a dedicated server; else a listen server whose host joins
@@ -193,7 +193,7 @@ public static class Sim
             MapWrites++;
             Console.WriteLine("the server keeps map data from " + NameOf(d.m_senderPeerID) + " (" + MapWrites + " write(s))");
         }
-        else if (d.m_methodHash == Hash("DestroyZDO")) ZDOMan.instance.RPC_DestroyZDO(d.m_senderPeerID, p);
+        else if (d.m_methodHash == Hash("DestroyZDO")) ZDOMan.instance.RPC_DestroyZDO(d.m_senderPeerID, p.ReadPackage());
         else if (Host != null) Host.Receive(d);
     }
 
@@ -438,11 +438,7 @@ public sealed class Client : ISocket
         Console.WriteLine(Name + " respawns " + (bed.HasValue ? "at a bed " : "at the stones ") + Position);
     }
 
-    public void Leave()
-    {
-        Destroy(CharacterId);
-        Sim.Leave(this);
-    }
+    public void Leave() { Sim.Leave(this); }
 
     // A routed call as this client sends it; `sender` is the id it claims.
     public void Routed(long target, ZDOID zdo, string method, long sender, params object[] args)
