@@ -7,7 +7,7 @@ namespace DroppedAndLost.Tests
 {
     public class ModGateTests : WorldTest
     {
-        private static readonly string List = Path.Combine(Paths.ConfigPath, "DroppedAndLost", "ModAllowlist.txt");
+        private static string List { get { return Path.Combine(Paths.ConfigPath, "DroppedAndLost", "ModAllowlist.txt"); } }
 
         private static List<string[]> Mods(params string[] ids)
         {
