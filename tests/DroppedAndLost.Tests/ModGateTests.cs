@@ -40,11 +40,11 @@ namespace DroppedAndLost.Tests
         {
             Set("EnforceModList", "true");
             string before = File.ReadAllText(List);
-            File.AppendAllText(List, "extra.mod\n");
+            Edit(List, before + "extra.mod\n");
             Client ann = Sim.Join("Ann", null);
             ann.ReportMods(Mods("extra.mod"));
             Sim.Wait(2);
-            File.WriteAllText(List, before);
+            Edit(List, before);
             Sim.Wait(12);
             Assert.Contains("Ann gets DAL_ModVerdict: Server mod list: not allowed: extra.mod", Output);
             Assert.Contains("Ann is kicked", Output);

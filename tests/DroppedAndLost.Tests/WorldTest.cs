@@ -38,8 +38,16 @@ namespace DroppedAndLost.Tests
 
         private static void Write(string cfg)
         {
-            File.WriteAllText(Cfg, cfg);
-            Sim.Wait(1.2f);
+            Edit(Cfg, cfg);
+            Sim.Wait(1.6f);  // the next poll of the file, then the next half-second tick
+        }
+
+        // An edit whose write time differs from the last one, however soon it follows.
+        protected static void Edit(string path, string text)
+        {
+            DateTime last = File.GetLastWriteTimeUtc(path);
+            File.WriteAllText(path, text);
+            File.SetLastWriteTimeUtc(path, last.AddSeconds(1));
         }
 
         protected int Count(string text) { return Regex.Matches(Output, Regex.Escape(text)).Count; }
