@@ -402,7 +402,6 @@ public sealed class Client : ISocket
         ZDO z = IsHost ? ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode())
             : ZDOMan.instance.CreateNewZDO(Uid, at, "Player".GetStableHashCode());
         z.Set(ZDOVars.s_playerID, PlayerId);
-        z.Set(ZDOVars.s_playerName, Name);
         CharacterId = z.m_uid;
         if (IsHost)
         {

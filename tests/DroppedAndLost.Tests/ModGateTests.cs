@@ -28,6 +28,7 @@ namespace DroppedAndLost.Tests
             Assert.Contains("Ben gets DAL_ModVerdict: Server mod list: not allowed: some.cheat", Output);
             Assert.Contains("Ben sees: Your mods do not match this server's mod list. not allowed: some.cheat You will be kicked in", Output);
             Assert.Contains("Ben is kicked", Output);
+            Assert.Null(Sim.Find("Ben"));
             Assert.DoesNotContain("Cid is kicked", Output);
             Sim.Wait(20);
             Assert.Contains("Cid sees: You are missing a required mod (DAL Compass).", Output);
