@@ -51,13 +51,13 @@ public static class Sim
 
         new ZNetScene(s_prefabs);
         var zs = new ZoneSystem(new[] { "enemydamage 100", "playerevents" });
+        new WorldGenerator();
         foreach (ZoneSystem.ZoneLocation l in Locations)
         {
-            Vector3 at = Ground(Placed[l.m_prefab.Name].x, Placed[l.m_prefab.Name].z, zs);
+            Vector3 at = Ground(Placed[l.m_prefab.Name].x, Placed[l.m_prefab.Name].z);
             zs.m_locations.Add(l);
             zs.m_locationInstances[ZoneSystem.GetZone(at)] = new ZoneSystem.LocationInstance { m_location = l, m_position = at };
         }
-        new WorldGenerator();
         bool fresh = !SavedWorlds.TryGetValue(worldName, out List<ZDO> saved);
         new ZDOMan(ServerUid, fresh ? new List<ZDO>() : saved);
         Altars.Clear();
@@ -111,12 +111,7 @@ public static class Sim
         }
     }
 
-    public static Vector3 Ground(float x, float z) { return Ground(x, z, ZoneSystem.instance); }
-
-    private static Vector3 Ground(float x, float z, ZoneSystem zs)
-    {
-        return new Vector3(x, zs.m_waterLevel + 8f + 4f * (float)(Math.Sin(x / 230f) * Math.Cos(z / 170f)), z);
-    }
+    public static Vector3 Ground(float x, float z) { return new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z); }
 
     public static Client Find(string name)
     {
