@@ -148,7 +148,6 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public GameObject m_dropPrefab;
-        public int m_stack = 1;
         public ItemData Clone() { return (ItemData)MemberwiseClone(); }
     }
 
@@ -202,8 +201,7 @@ public static class Heightmap
         Swamp = 2,
         Mountain = 4,
         BlackForest = 8,
-        Plains = 16,
-        Ocean = 256
+        Plains = 16
     }
 }
 
