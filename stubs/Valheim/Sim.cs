@@ -319,6 +319,9 @@ public static class Sim
 public sealed class Client : ISocket
 {
     private static readonly string[] TalkerTypes = { "Whisper", "Normal", "Shout", "Ping" };
+    // The game shows the death screen this long before it respawns a dead player.
+    private const float RespawnDelay = 3f;
+    private float _diedAt = float.MinValue;
 
     public readonly string Name;
     public readonly long Uid;
@@ -420,13 +423,17 @@ public sealed class Client : ISocket
     public void Die()
     {
         Character.Set(ZDOVars.s_dead, true);
+        _diedAt = Time.unscaledTime;
         ZDOMan.instance.CreateNewZDO(IsHost ? Sim.ServerUid : Uid, Position, "Player_tombstone".GetStableHashCode());
         Console.WriteLine(Name + " dies at " + Position + "; a tombstone stands there");
     }
 
-    // A new character: at the bed when there is one, else at the stones.
+    // A new character: at the bed when there is one, else at the stones. Time passes first
+    // until the game would respawn a player who died.
     public void Respawn(Vector3? bed)
     {
+        float rest = _diedAt + RespawnDelay - Time.unscaledTime;
+        if (rest > 0f) Sim.Wait(rest);
         Destroy(CharacterId);
         Spawn(bed ?? Sim.Ground(Sim.Stones.x, Sim.Stones.z + 4f));
         Console.WriteLine(Name + " respawns " + (bed.HasValue ? "at a bed " : "at the stones ") + Position);
