@@ -50,5 +50,25 @@ namespace DroppedAndLost.Tests
             Assert.Contains("Ben sees: The altar stays silent. You need 2 players nearby.", Output);
             Assert.Contains("Ann sees: The altar stays silent. You need 2 players nearby.", Output);
         }
+
+        [Fact]
+        public void RoomBossStaysWhenOnePlayerComesBack()
+        {
+            Sim.Altar altar = Altar("Crypt_BossRoom");
+            Client ann = Sim.Join("Ann", null), ben = Sim.Join("Ben", null);
+            Sim.Wait(1);
+            ann.MoveTo(altar.Position);
+            ben.MoveTo(altar.Position);
+            Sim.Wait(1);
+            ann.Summon(altar);
+            Sim.Wait(1);
+            ann.MoveTo(Sim.Ground(2000f, 2000f));
+            ben.MoveTo(Sim.Ground(2000f, 2000f));
+            Sim.Wait(2);
+            ann.MoveTo(altar.Position);
+            Sim.Wait(2);
+            Assert.Contains("Bonemass appears", Output);
+            Assert.DoesNotContain("destroyed: Bonemass", Output);
+        }
     }
 }

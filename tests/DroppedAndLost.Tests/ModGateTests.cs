@@ -50,5 +50,18 @@ namespace DroppedAndLost.Tests
             Assert.Contains("Ann gets DAL_ModVerdict: Server mod list: not allowed: extra.mod", Output);
             Assert.Contains("Ann is kicked", Output);
         }
+
+        [Fact]
+        public void NobodyIsKickedWithEnforcementOff()
+        {
+            var many = new string[513];
+            for (int i = 0; i < many.Length; i++) many[i] = "mod" + i;
+            Client ann = Sim.Join("Ann", null), ben = Sim.Join("Ben", null);
+            ann.ReportMods(Mods("some.cheat"));
+            ben.ReportMods(Mods(many));
+            Sim.Wait(15);
+            Assert.DoesNotContain("kicked", Output);
+            Assert.NotNull(Sim.Find("Ben"));
+        }
     }
 }

@@ -248,7 +248,7 @@ namespace DroppedAndLost
                     }
                 }
             }
-            Seen.IntersectWith(nowPresent);  // forget boss zdos that despawned/died
+            Seen.RemoveWhere(id => !nowPresent.Contains(id) && ZDOMan.instance.GetZDO(id) == null);  // forget boss zdos that despawned/died
             _baselined = true;
         }
     }

@@ -136,7 +136,7 @@ namespace DroppedAndLost
                 int count = pkg.ReadInt();
                 if (version != ReportVersion || count < 0 || count > MaxMods)
                 {
-                    Reject(peer, st, "unreadable mod report");
+                    if (ServerConfig.Current.EnforceMods) Reject(peer, st, "unreadable mod report");
                     return;
                 }
                 for (int i = 0; i < count; i++)
@@ -145,7 +145,7 @@ namespace DroppedAndLost
             catch (Exception)
             {
                 // A length that runs past the end of the package.
-                Reject(peer, st, "unreadable mod report");
+                if (ServerConfig.Current.EnforceMods) Reject(peer, st, "unreadable mod report");
                 return;
             }
 
