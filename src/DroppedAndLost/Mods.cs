@@ -32,7 +32,7 @@ namespace DroppedAndLost
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return true;
 
-            IList<string> forced = ServerConfig.Forced_;
+            IList<string> forced = ServerConfig.ParsedForcedKeys;
             if (!ServerConfig.Current.NoMap && forced.Count == 0) return true;
 
             List<string> keys = ForcedKeys.Merge((IEnumerable<string>)GlobalKeysField.GetValue(__instance), forced);

@@ -12,7 +12,7 @@ namespace DroppedAndLost
     internal static class ServerConfig
     {
         internal static DalSettings Current { get; private set; } = new DalSettings();
-        internal static IList<string> Forced_ { get; private set; } = new List<string>();
+        internal static IList<string> ParsedForcedKeys { get; private set; } = new List<string>();
 
         // Each one copies an entry's value into a DalSettings.
         private static readonly List<Action<DalSettings>> Readers = new List<Action<DalSettings>>();
@@ -78,7 +78,7 @@ namespace DroppedAndLost
             foreach (Action<DalSettings> r in Readers) r(read);
             var warnings = new List<string>();
             Current = read.Validated(warnings);
-            Forced_ = ForcedKeys.Parse(Current.ForcedKeys, warnings);
+            ParsedForcedKeys = ForcedKeys.Parse(Current.ForcedKeys, warnings);
             foreach (string w in warnings) Log.Warn(w);
             Log.DebugEnabled = Current.DebugLogging;
         }
