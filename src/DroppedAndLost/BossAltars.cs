@@ -227,10 +227,9 @@ namespace DroppedAndLost
                         if (Seen.Add(z.m_uid) && _baselined)
                         {
                             Vector3 at = z.GetPosition();
-                            float slackR = s.BossPresenceRadius + SpawnSlack;
                             var args = new DalSettings
                             {
-                                BossPresenceRadius = slackR,
+                                BossPresenceRadius = s.BossPresenceRadius + SpawnSlack,
                             };
                             int n = BossGate.CountPresent(args, at.x, at.y, at.z, players, null);
                             if (n < s.MinPlayersForBoss)

@@ -169,15 +169,15 @@ namespace DroppedAndLost
             var p = new ZPackage(pkg.GetArray());
             int n = p.ReadInt();
             if (n < 0 || n > 4096) return;
-            long setter = -1;
+            long player = -1;
             for (int i = 0; i < n; i++)
             {
                 var zid = p.ReadZDOID();
                 string id = zid.ToString();
                 PortalEntry e;
                 if (!WorldState.Portals.TryGet(id, out e)) continue;
-                if (setter < 0) setter = PlayerIdOfSender(sender);
-                if (WorldState.Portals.MayRemove(s, id, setter)) continue;
+                if (player < 0) player = PlayerIdOfSender(sender);
+                if (WorldState.Portals.MayRemove(s, id, player)) continue;
 
                 var z = ZDOMan.instance.GetZDO(zid);
                 if (z == null || z.GetFloat(ZDOVars.s_health, 1f) <= 0f) continue;
@@ -253,7 +253,7 @@ namespace DroppedAndLost
                     }
                     var data = r.m_resItem.m_itemData.Clone();
                     data.m_dropPrefab = dropPrefab;
-                    ItemDrop.DropItem(data, r.m_amount, pos + Vector3.up * 1f, Quaternion.identity);
+                    ItemDrop.DropItem(data, r.m_amount, pos + Vector3.up, Quaternion.identity);
                 }
             }
             catch (Exception e)
