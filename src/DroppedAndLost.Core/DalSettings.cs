@@ -26,7 +26,7 @@ namespace DroppedAndLost.Core
         public float MinMeadowsRadius = 120f;        // Meadows required within this radius of the candidate
         public float MinMeadowsFraction = 0.8f;      // fraction of that disk that must be Meadows
 
-        // ---------- never lost ----------
+        // ---------- no map ----------
         public bool NoMap = true;
         public bool DisableCartographyTable = true;
 

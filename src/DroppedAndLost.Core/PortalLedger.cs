@@ -128,13 +128,13 @@ namespace DroppedAndLost.Core
         private int TagCount(string tag) { return _portals.Values.Count(p => p.Tag == tag); }
 
         /// <summary>Serialises the ledger for the persisted file: a header, then
-        /// B, X|&lt;tag&gt;, P|&lt;id&gt;|&lt;owner&gt;|&lt;tag&gt; and R|&lt;tag&gt; lines.</summary>
+        /// B, X|&lt;id&gt;, P|&lt;id&gt;|&lt;owner&gt;|&lt;tag&gt; and R|&lt;tag&gt; lines.</summary>
         public string Serialize()
         {
             var sb = new StringBuilder();
             sb.Append("DALPORTAL 1\n");
             if (Baselined) sb.Append("B\n");
-            foreach (string t in Preexisting) { sb.Append("X|").Append(t).Append('\n'); }
+            foreach (string id in Preexisting) { sb.Append("X|").Append(id).Append('\n'); }
             foreach (PortalEntry p in _portals.Values)
             {
                 sb.Append("P|").Append(p.PortalId).Append('|').Append(p.OwnerId.ToString(CultureInfo.InvariantCulture))
